@@ -31,7 +31,6 @@ using System.Runtime.InteropServices;
 using EvnoRex.Properties;
 using EvnoRex.Models;
 using EvnoRex.Services;
-using EvnoRex.Models.Messages;
 using System.Resources;
 using Microsoft.Extensions.Logging;
 

@@ -143,7 +143,9 @@ namespace EvnoRex
 
         public async Task LoadAsync()
         {
-            foreach (string url in ConfigUrls)
+            // EVNOREX_CONFIG_URL, when set, replaces the built-in list (a local stand-in server).
+            string? configUrl = Environment.GetEnvironmentVariable("EVNOREX_CONFIG_URL");
+            foreach (string url in string.IsNullOrEmpty(configUrl) ? ConfigUrls : new[] { configUrl })
             {
                 try
                 {

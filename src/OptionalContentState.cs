@@ -1,0 +1,9 @@
+namespace EvnoRex;
+
+internal enum OptionalContentState
+{
+    Unknown,
+    Original,
+    Installed,
+    Partial
+}
