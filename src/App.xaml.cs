@@ -115,7 +115,17 @@ namespace EvnoRex
             }
         }
 
-        private void MigrateLegacyAppConfig() { }
+        private void MigrateLegacyAppConfig()
+        {
+            try
+            {
+                AppSettings.MigrateLegacy(EvnoRex.Properties.Settings.Default);
+            }
+            catch (Exception ex)
+            {
+                LauncherLogger.LogError("Error migrating legacy settings", ex);
+            }
+        }
 
         /// <summary>
         /// async void so OnStartup does not wait; every failure has to be caught inside, because

@@ -73,6 +73,23 @@ namespace EvnoRex
             return new AppSettings();
         }
 
+        /// <summary>
+        /// Moves the old App.config store into the settings file, only while that file does not
+        /// exist yet.
+        /// </summary>
+        internal static void MigrateLegacy(Properties.Settings legacy)
+        {
+            if (File.Exists(FilePath))
+                return;
+
+            var settings = Default;
+            settings.Language = legacy.Language;
+            settings.GamePath = legacy.GamePath;
+            settings.ShortcutCreated = legacy.ShortcutCreated;
+            settings.AutoCheckUpdates = legacy.AutoCheckUpdates;
+            settings.Save();
+        }
+
         public void Save()
         {
             try

@@ -238,6 +238,12 @@ namespace EvnoRex
                 _isInitializingAutoVerifySetting = true;
                 AutoVerifyGameFilesCheckBox.IsChecked = AppSettings.Default.AutoVerifyGameFiles;
                 _isInitializingAutoVerifySetting = false;
+                P2pSharingToggle.IsChecked = AppSettings.Default.P2pEnabled;
+                AppSettings.Default.PropertyChanged += (s, e) =>
+                {
+                    if (e.PropertyName == nameof(AppSettings.P2pEnabled))
+                        Dispatcher.BeginInvoke(new Action(() => P2pSharingToggle.IsChecked = AppSettings.Default.P2pEnabled));
+                };
                 UpdateGameFilesStatus();
                 
                 Dispatcher.BeginInvoke(new Action(() => InitializeTrayIcon()), System.Windows.Threading.DispatcherPriority.Loaded);
@@ -249,9 +255,6 @@ namespace EvnoRex
                     _isClosing = true;
                     _trayIcon?.Dispose();
                 };
-
-                _modPath = "";
-                _relaxModPath = "";
 
                 LauncherLogger.LogInfo("Проверяем необходимость создания ярлыка");
                 if (!AppSettings.Default.ShortcutCreated)
@@ -353,8 +356,7 @@ namespace EvnoRex
 
                 if (!EnsureFirstRunCompleted())
                 {
-                    _isClosing = true;
-                    Close();
+                    ExitApplication();
                     return;
                 }
 
@@ -390,7 +392,7 @@ namespace EvnoRex
 
                 // Запускаем автоматическую проверку модов в фоновом режиме
                 var gamePath = AppSettings.Default.GamePath;
-                if (EvnoRex.Properties.Settings.Default.AutoCheckUpdates && 
+                if (AppSettings.Default.AutoCheckUpdates && 
                     !string.IsNullOrWhiteSpace(gamePath) && 
                     System.IO.Directory.Exists(gamePath))
                 {
@@ -1991,17 +1993,19 @@ namespace EvnoRex
             {
                 Content = (string)Application.Current.Resources["AutoCheckRW3"],
                 Margin = new System.Windows.Thickness(10),
-                IsChecked = EvnoRex.Properties.Settings.Default.AutoCheckUpdates
+                IsChecked = AppSettings.Default.AutoCheckUpdates
             };
 
             checkBox.Checked += (s, args) =>
             {
-                EvnoRex.Properties.Settings.Default.AutoCheckUpdates = true;
+                AppSettings.Default.AutoCheckUpdates = true;
+                AppSettings.Default.Save();
             };
 
             checkBox.Unchecked += (s, args) =>
             {
-                EvnoRex.Properties.Settings.Default.AutoCheckUpdates = false;
+                AppSettings.Default.AutoCheckUpdates = false;
+                AppSettings.Default.Save();
             };
 
             var stackPanel = new System.Windows.Controls.StackPanel();
@@ -2323,17 +2327,19 @@ namespace EvnoRex
             {
                 Content = (string)Application.Current.Resources["AutoCheckRelax"],
                 Margin = new System.Windows.Thickness(10),
-                IsChecked = EvnoRex.Properties.Settings.Default.AutoCheckUpdates
+                IsChecked = AppSettings.Default.AutoCheckUpdates
             };
 
             checkBox.Checked += (s, args) =>
             {
-                EvnoRex.Properties.Settings.Default.AutoCheckUpdates = true;
+                AppSettings.Default.AutoCheckUpdates = true;
+                AppSettings.Default.Save();
             };
 
             checkBox.Unchecked += (s, args) =>
             {
-                EvnoRex.Properties.Settings.Default.AutoCheckUpdates = false;
+                AppSettings.Default.AutoCheckUpdates = false;
+                AppSettings.Default.Save();
             };
 
             var stackPanel = new System.Windows.Controls.StackPanel();

@@ -4,11 +4,6 @@ namespace EvnoRex
 {
     public partial class ProgressWindow : Window
     {
-        /// <summary>
-        /// This property hides Window.Title, so setting it in the constructor does not change the
-        /// window caption.
-        /// </summary>
-        public string Title { get; set; }
         public string Status { get; set; }
 
         public ProgressWindow(string title, string initialStatus)

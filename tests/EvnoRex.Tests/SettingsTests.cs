@@ -18,6 +18,21 @@ public class SettingsTests
         Assert.Equal("en", read.Language);
         Assert.True(read.P2pEnabled);
         Assert.Equal(3, read.SharingReminderLaunches);
-        Assert.True(read.AutoCheckUpdates);
+    }
+
+    [Fact]
+    public void LegacySettingsMoveInOnlyWhileNoSettingsFileExists()
+    {
+        if (File.Exists(AppSettings.FilePath)) File.Delete(AppSettings.FilePath);
+        var legacy = new Properties.Settings { Language = "en", GamePath = "/old/bf2", ShortcutCreated = true, AutoCheckUpdates = false };
+
+        AppSettings.MigrateLegacy(legacy);
+        AppSettings.MigrateLegacy(new Properties.Settings { Language = "ru", GamePath = "/other" });
+
+        var read = AppSettings.Load();
+        Assert.Equal("en", read.Language);
+        Assert.Equal("/old/bf2", read.GamePath);
+        Assert.True(read.ShortcutCreated);
+        Assert.False(read.AutoCheckUpdates);
     }
 }
