@@ -51,22 +51,22 @@ namespace EvnoRex
         /// <summary>
         /// Проверяет, является ли событие предстоящим
         /// </summary>
-        public bool IsUpcoming => EventDate > DateTime.UtcNow;
+        public bool IsUpcoming => EventDate > DateTime.Now;
         
         /// <summary>
         /// Проверяет, является ли событие сегодняшним
         /// </summary>
-        public bool IsToday => EventDate.Date == DateTime.UtcNow.Date;
+        public bool IsToday => EventDate.Date == DateTime.Now.Date;
         
         /// <summary>
         /// Проверяет, является ли событие завтрашним
         /// </summary>
-        public bool IsTomorrow => EventDate.Date == DateTime.UtcNow.Date.AddDays(1);
+        public bool IsTomorrow => EventDate.Date == DateTime.Now.Date.AddDays(1);
         
         /// <summary>
         /// Проверяет, является ли событие на этой неделе
         /// </summary>
-        public bool IsThisWeek => EventDate.Date <= DateTime.UtcNow.Date.AddDays(7) && EventDate.Date >= DateTime.UtcNow.Date;
+        public bool IsThisWeek => EventDate.Date <= DateTime.Now.Date.AddDays(7) && EventDate.Date >= DateTime.Now.Date;
         
         /// <summary>
         /// Форматированное время до события
@@ -78,7 +78,7 @@ namespace EvnoRex
                 if (!IsUpcoming)
                     return GetLocalizedString("AlreadyStarted");
                 
-                var timeSpan = EventDate - DateTime.UtcNow;
+                var timeSpan = EventDate - DateTime.Now;
                 
                 // Days and leftover hours, e.g. 1 day 5 h 30 m gives "1 … 5 …"; minutes are
                 // dropped.

@@ -883,7 +883,7 @@ namespace EvnoRex
                     NicknameTextBlock.Text = nickname;
                     
                     // Проверяем статус бана
-                    var banInfo = await _profileManager.TestBanStatus(nickname);
+                    var banInfo = await _profileManager.CheckBanStatus(nickname);
                     if (banInfo.IsBanned)
                     {
                         string banStatus = $"{(string)Application.Current.Resources["AccountBanned"]}\n" +
@@ -2539,6 +2539,7 @@ namespace EvnoRex
                 // Обновляем информационную панель на главной странице
                 Dispatcher.Invoke(() => 
                 {
+                    MessagesListView.ItemsSource = messages;
                     UpdateMessagesStats(messages);
                 });
             }
@@ -2602,7 +2603,7 @@ namespace EvnoRex
             var dialog = new MessageDialog();
             if (dialog.ShowDialog() == true)
             {
-                SendMessage(dialog.Subject, dialog.Content);
+                SendMessage(dialog.Subject, dialog.Content, dialog.MessageType);
             }
         }
 
@@ -2613,15 +2614,15 @@ namespace EvnoRex
             dialog.Content = $"\n\n--- Оригинальное сообщение ---\n{originalMessage.Content}";
             if (dialog.ShowDialog() == true)
             {
-                SendMessage(dialog.Subject, dialog.Content);
+                SendMessage(dialog.Subject, dialog.Content, dialog.MessageType);
             }
         }
 
-        private async void SendMessage(string subject, string content)
+        private async void SendMessage(string subject, string content, string messageType)
         {
             try
             {
-                var success = await _notificationService.SendMessageAsync(subject, content);
+                var success = await _notificationService.SendMessageAsync(subject, content, messageType);
                 
                 if (success)
                 {
@@ -2650,7 +2651,7 @@ namespace EvnoRex
             var dialog = new MessageDialog();
             if (dialog.ShowDialog() == true)
             {
-                SendMessage(dialog.Subject, dialog.Content);
+                SendMessage(dialog.Subject, dialog.Content, dialog.MessageType);
             }
         }
 
@@ -2683,10 +2684,12 @@ namespace EvnoRex
             {
                 try
                 {
-                    await _notificationService.MarkMessageAsReadAsync(message.Id);
-                    message.ReadAt = DateTime.Now;
-                    // Обновляем отображение
-                    MessagesListView.Items.Refresh();
+                    if (await _notificationService.MarkMessageAsReadAsync(message.Id))
+                    {
+                        message.ReadAt = DateTime.Now;
+                        // Обновляем отображение
+                        MessagesListView.Items.Refresh();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -2703,7 +2706,7 @@ namespace EvnoRex
                 dialog.Content = $"\n\n--- Оригинальное сообщение ---\n{selectedMessage.Content}";
                 if (dialog.ShowDialog() == true)
                 {
-                    SendMessage(dialog.Subject, dialog.Content);
+                    SendMessage(dialog.Subject, dialog.Content, dialog.MessageType);
                 }
             }
         }

@@ -65,13 +65,15 @@ namespace EvnoRex
             {
                 try
                 {
-                    await _notificationService.MarkMessageAsReadAsync(message.Id);
-                    // A plain List raises no change notifications, so the view is refreshed by
-                    // hand.
-                    message.ReadAt = DateTime.Now;
-                    
-                    // Обновляем визуальное представление
-                    MessagesListView.Items.Refresh();
+                    if (await _notificationService.MarkMessageAsReadAsync(message.Id))
+                    {
+                        // A plain List raises no change notifications, so the view is refreshed by
+                        // hand.
+                        message.ReadAt = DateTime.Now;
+                        
+                        // Обновляем визуальное представление
+                        MessagesListView.Items.Refresh();
+                    }
                 }
                 catch (Exception)
                 {
@@ -88,7 +90,7 @@ namespace EvnoRex
             if (result == true)
             {
                 // Отправляем сообщение
-                SendNewMessage(messageDialog.Subject, messageDialog.Content);
+                SendNewMessage(messageDialog.Subject, messageDialog.Content, messageDialog.MessageType);
             }
         }
 
@@ -96,11 +98,11 @@ namespace EvnoRex
         /// Callers do not await this method, so every exception must be caught here. The list is
         /// reloaded only after a successful send.
         /// </summary>
-        private async void SendNewMessage(string subject, string content)
+        private async void SendNewMessage(string subject, string content, string messageType)
         {
             try
             {
-                var success = await _notificationService.SendMessageAsync(subject, content);
+                var success = await _notificationService.SendMessageAsync(subject, content, messageType);
                 if (success)
                 {
                     MessageBox.Show("Повідомлення відправлено успішно!", "Успіх", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -131,7 +133,7 @@ namespace EvnoRex
                 var result = messageDialog.ShowDialog();
                 if (result == true)
                 {
-                    SendNewMessage(messageDialog.Subject, messageDialog.Content);
+                    SendNewMessage(messageDialog.Subject, messageDialog.Content, messageDialog.MessageType);
                 }
             }
         }

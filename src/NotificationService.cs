@@ -216,11 +216,10 @@ namespace EvnoRex
                 // Generate unique client ID based on machine name and user
                 var machineName = Environment.MachineName;
                 var userName = Environment.UserName;
-                // string.GetHashCode is randomized per process in .NET, so this hash differs on
-                // every run; the id stays stable only when the save to the exe config below
-                // succeeds.
-                var hash = (machineName + "_" + userName).GetHashCode().ToString("X8");
-                clientId = $"launcher_{hash}";
+                // The same id MainWindow.GenerateClientId sends in the ping: SHA-256 of machine and
+                // user name, so it is stable across runs even when the save below fails.
+                var hash = System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(machineName + "_" + userName));
+                clientId = "launcher_" + Convert.ToHexString(hash, 0, 8).ToLowerInvariant();
                 
                 // Save to app config (optional)
                 try
@@ -236,7 +235,7 @@ namespace EvnoRex
                 }
                 catch (Exception)
                 {
-                    // Silently fail - client_id will be generated each session
+                    // Silently fail - the same client_id is derived again next session
                 }
             }
             
@@ -290,7 +289,7 @@ namespace EvnoRex
         }
         
         // Message management methods
-        public async Task<bool> SendMessageAsync(string subject, string content)
+        public async Task<bool> SendMessageAsync(string subject, string content, string messageType = "general")
         {
             try
             {
@@ -298,9 +297,10 @@ namespace EvnoRex
                 var messageData = new
                 {
                     client_id = _clientId,
-                    player_nickname = GetPlayerNickname(),
+                    player_nickname = await GetPlayerNickname(),
                     subject = subject,
-                    content = content
+                    content = content,
+                    message_type = messageType
                 };
                 
                 var json = JsonSerializer.Serialize(messageData);
@@ -399,14 +399,12 @@ namespace EvnoRex
             }
         }
         
-        private string GetPlayerNickname()
+        private async Task<string> GetPlayerNickname()
         {
             try
             {
-                // Try to get nickname from the main window
-                var mainWindow = System.Windows.Application.Current.MainWindow?.DataContext as MainWindow;
-                // Nickname loading not implemented
-                return "Unknown Player";
+                var nickname = await new ProfileManager().GetPlayerNickname();
+                return string.IsNullOrEmpty(nickname) ? "Unknown Player" : nickname;
             }
             catch
             {
