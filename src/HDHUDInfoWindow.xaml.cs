@@ -127,7 +127,7 @@ namespace EvnoRex
                 }
                 
                 var resourceDict = new ResourceDictionary { Source = resourceUri };
-                Application.Current.Resources.MergedDictionaries.Add(resourceDict);
+                Resources.MergedDictionaries.Add(resourceDict);
             }
             catch (Exception ex)
             {

@@ -678,7 +678,12 @@ namespace EvnoRex
 
         
 
-        private async void InstallCustomFont_Click(object sender, RoutedEventArgs e) => await InstallOptionalContentAsync("hdHud");
+        private async void InstallCustomFont_Click(object sender, RoutedEventArgs e)
+        {
+            var preview = new HDHUDInfoWindow { Owner = this };
+            preview.ShowDialog();
+            if (preview.InstallRequested) await InstallOptionalContentAsync("hdHud");
+        }
         private async void RestoreOriginalFiles_Click(object sender, RoutedEventArgs e) => await InstallOptionalContentAsync("original");
         private async void MuteCommanderSpot_Click(object sender, RoutedEventArgs e) => await InstallOptionalContentAsync("commanderSpotOff");
 
@@ -2375,7 +2380,7 @@ namespace EvnoRex
                 }
                 else
                 {
-                    ModsStatusTextBlock.Text = $"Ошибка: {result.Message}";
+                    ModsStatusTextBlock.Text = $"Ошибка: {result.ErrorMessage}";
                     ModsStatusTextBlock.Foreground = System.Windows.Media.Brushes.Red;
                 }
 
@@ -2943,7 +2948,7 @@ namespace EvnoRex
         {
             try
             {
-                var totalMemory = Environment.WorkingSet;
+                var totalMemory = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
                 return Math.Round(totalMemory / 1024.0 / 1024.0 / 1024.0, 1);
             }
             catch { }

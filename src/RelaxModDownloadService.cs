@@ -161,15 +161,19 @@ namespace EvnoRex
                     
                     // Начинаем загрузку файлов
                     progress?.Report(($"Загрузка архивов и распаковка в {_modPath}\\Levels\\...", 20));
-                    await DownloadAndExtractArchives(filesToDownload, baseUrl, progress);
+                    var failedFiles = await DownloadAndExtractArchives(filesToDownload, baseUrl, progress);
+                    var downloadedFiles = filesToDownload.Except(failedFiles).ToList();
+                    long downloadedBytes = downloadedFiles.Sum(f => f.Size);
                     
                     return new RelaxModDownloadResult
                     {
-                        Success = true,
-                        Message = $"Успешно загружено {filesToDownload.Count} файлов ({FormatFileSize(totalBytesToDownload)})",
-                        FilesDownloaded = filesToDownload.Count,
+                        Success = failedFiles.Count == 0,
+                        Message = $"Успешно загружено {downloadedFiles.Count} файлов ({FormatFileSize(downloadedBytes)})",
+                        ErrorMessage = failedFiles.Count == 0 ? "" :
+                            $"Не удалось загрузить {failedFiles.Count} из {filesToDownload.Count} архивов: {string.Join(", ", failedFiles.Select(f => f.Name))}",
+                        FilesDownloaded = downloadedFiles.Count,
                         FilesChecked = files.Count,
-                        TotalBytesDownloaded = totalBytesToDownload,
+                        TotalBytesDownloaded = downloadedBytes,
                         ModVersion = "RELAX"
                     };
                 }
@@ -346,9 +350,10 @@ namespace EvnoRex
             return true;
         }
 
-        private async Task<bool> DownloadAndExtractArchives(List<RelaxModFile> files, string baseUrl, IProgress<(string message, int progress)>? progress)
+        private async Task<List<RelaxModFile>> DownloadAndExtractArchives(List<RelaxModFile> files, string baseUrl, IProgress<(string message, int progress)>? progress)
         {
             int totalDownloaded = 0;
+            var failedFiles = new List<RelaxModFile>();
             int currentFile = 0;
             int totalFiles = files.Count;
             
@@ -367,15 +372,20 @@ namespace EvnoRex
                     {
                         totalDownloaded++;
                     }
+                    else
+                    {
+                        failedFiles.Add(file);
+                    }
                 }
                 catch (Exception ex)
                 {
+                    failedFiles.Add(file);
                     progress?.Report(($"Ошибка при загрузке {file.Name}: {ex.Message}", progressPercent + 2));
                 }
             }
 
             progress?.Report(($"Все файлы обработаны в {_modPath}\\Levels\\ (загружено: {totalDownloaded})", 100));
-            return true;
+            return failedFiles;
         }
 
         private async Task<bool> DownloadAndExtractSingleFile(RelaxModFile file, string baseUrl, IProgress<(string message, int progress)>? progress, int baseProgress)

@@ -60,5 +60,7 @@ internal sealed class StandIn : IDisposable
         return path;
     }
 
+    public static string Md5(byte[] data) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(data)).ToLowerInvariant();
+
     public void Dispose() => Server.Dispose();
 }
