@@ -10,17 +10,17 @@ public class RelaxModTests
 
     /// <summary>UpdateInfo.xml listing client.zip of map_a and server.zip of map_b, with their archives.</summary>
     private static Task<StandIn> StartAsync(bool withSecondArchive = true, string clientEntry = "client.zip") =>
-        StandIn.StartAsync(prepare: folder =>
+        StandIn.StartAsync(prepare: s =>
         {
-            File.WriteAllText(WithFolder(Path.Combine(folder, "files", "UpdateInfo.xml")), $"""
+            File.WriteAllText(s.FilePath("files/UpdateInfo.xml"), $"""
                 <UpdateInfo>
                   {Model("client.zip", "mods/bf2/Levels/map_a", Client)}
                   {Model("server.zip", "mods/bf2/Levels/map_b", Server)}
                 </UpdateInfo>
                 """);
-            Archive(Path.Combine(folder, "files/mods/bf2/Levels/map_a/client.zip.zip"), clientEntry, Client);
+            Archive(s.FilePath("files/mods/bf2/Levels/map_a/client.zip.zip"), clientEntry, Client);
             if (withSecondArchive)
-                Archive(Path.Combine(folder, "files/mods/bf2/Levels/map_b/server.zip.zip"), "server.zip", Server);
+                Archive(s.FilePath("files/mods/bf2/Levels/map_b/server.zip.zip"), "server.zip", Server);
         });
 
     private static string Model(string name, string path, byte[] data) =>
@@ -28,16 +28,11 @@ public class RelaxModTests
 
     private static void Archive(string path, string entryName, byte[] data)
     {
-        using var zip = ZipFile.Open(WithFolder(path), ZipArchiveMode.Create);
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         using var entry = zip.CreateEntry(entryName).Open();
         entry.Write(data);
     }
 
-    private static string WithFolder(string path)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        return path;
-    }
 
     [Fact]
     public async Task ArchivesAreExtractedUnderLevelsAndASecondRunDownloadsNothing()

@@ -37,7 +37,7 @@ internal sealed class StandIn : IDisposable
     public static string NewFolder() => Directory.CreateTempSubdirectory("evnorex-").FullName;
 
     /// <summary>Starts the stand-in; edit changes the config before the launcher loads it.</summary>
-    public static async Task<StandIn> StartAsync(Action<JsonObject>? edit = null, Action<string>? prepare = null)
+    public static async Task<StandIn> StartAsync(Action<JsonObject>? edit = null, Action<StandIn>? prepare = null)
     {
         var standIn = new StandIn(NewFolder());
         foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "standin")))
@@ -45,7 +45,7 @@ internal sealed class StandIn : IDisposable
         var config = JsonNode.Parse(File.ReadAllText(standIn.FilePath("config.json")))!.AsObject();
         edit?.Invoke(config);
         File.WriteAllText(standIn.FilePath("config.json"), config.ToJsonString());
-        prepare?.Invoke(standIn.Folder);
+        prepare?.Invoke(standIn);
 
         standIn.Server = new StandInServer(standIn.Folder);
         Environment.SetEnvironmentVariable("EVNOREX_CONFIG_URL", standIn.BaseUrl + "/config.json");
