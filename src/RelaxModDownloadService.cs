@@ -749,7 +749,7 @@ namespace EvnoRex
             return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
         }
 
-        private string FormatFileSize(long bytes)
+        internal static string FormatFileSize(long bytes)
         {
             string[] sizes = { "B", "KB", "MB", "GB" };
             int order = 0;

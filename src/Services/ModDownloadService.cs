@@ -68,7 +68,7 @@ namespace EvnoRex.Services
             {
                 Success = true,
                 Message = downloaded > 0
-                    ? $"Успешно загружено {downloaded} файлов ({FormatFileSize(downloadedBytes)})"
+                    ? $"Успешно загружено {downloaded} файлов ({RelaxModDownloadService.FormatFileSize(downloadedBytes)})"
                     : "Все файлы мода Real War 3 в порядке, обновление не требуется",
                 FilesChecked = checkedCount,
                 FilesDownloaded = downloaded,
@@ -76,19 +76,6 @@ namespace EvnoRex.Services
                 SourceUsed = config.GameInstallFilesBaseUrl,
                 ModVersion = manifest.version ?? ""
             };
-        }
-
-        private static string FormatFileSize(long bytes)
-        {
-            string[] sizes = { "B", "KB", "MB", "GB" };
-            int order = 0;
-            double len = bytes;
-            while (len >= 1024 && order < sizes.Length - 1)
-            {
-                order++;
-                len /= 1024;
-            }
-            return $"{len:0.##} {sizes[order]}";
         }
 
         public void Dispose()

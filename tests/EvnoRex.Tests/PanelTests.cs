@@ -1,36 +1,34 @@
+using EvnoRex.StandIn;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace EvnoRex.Tests;
 
 public class PanelTests
 {
-    [Fact]
-    public async Task AScanWithConsentReportsTheCheatFileToThePanel()
+    /// <summary>Runs the scan on a game folder holding a known cheat file; returns what the panel received.</summary>
+    private static async Task<List<Post>> ScanGameWithCheatAsync(bool dataCollectionConsent)
     {
         using var standIn = await StandIn.StartAsync();
         AppSettings.Default.AntiCheatAgreementAccepted = true;
-        AppSettings.Default.DataCollectionConsent = true;
+        AppSettings.Default.DataCollectionConsent = dataCollectionConsent;
         string game = StandIn.NewFolder();
         File.WriteAllText(Path.Combine(game, "speedhack.dll"), "cheat");
 
         await new AntiCheatService().RunAsync(game);
+        return standIn.Server.Posts.ToList();
+    }
 
-        var report = Assert.Single(standIn.Server.Posts, p => p.Path == "/api/receive_log");
+    [Fact]
+    public async Task AScanWithConsentReportsTheCheatFileToThePanel()
+    {
+        var report = Assert.Single(await ScanGameWithCheatAsync(true), p => p.Path == "/api/receive_log");
         Assert.Contains("speedhack.dll", report.Body);
     }
 
     [Fact]
     public async Task WithoutConsentNothingIsSent()
     {
-        using var standIn = await StandIn.StartAsync();
-        AppSettings.Default.AntiCheatAgreementAccepted = true;
-        AppSettings.Default.DataCollectionConsent = false;
-        string game = StandIn.NewFolder();
-        File.WriteAllText(Path.Combine(game, "speedhack.dll"), "cheat");
-
-        await new AntiCheatService().RunAsync(game);
-
-        Assert.Empty(standIn.Server.Posts);
+        Assert.Empty(await ScanGameWithCheatAsync(false));
     }
 
     [Fact]

@@ -93,7 +93,7 @@ public class PeerDownloadTests
         string destination = Path.Combine(StandIn.NewFolder(), "Common_client.zip");
         File.WriteAllText(destination, "earlier file");
 
-        bool downloaded = await service.TryDownloadAsync(destination, Content.Length, Md5, null);
+        bool downloaded = await service.TryDownloadAsync(destination, Content.Length, Md5, _ => { });
 
         Assert.False(downloaded);
         Assert.Equal("earlier file", File.ReadAllText(destination));
