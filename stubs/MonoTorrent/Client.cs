@@ -66,13 +66,11 @@ public class ClientEngine
 
 public class TorrentManagerFile
 {
-    internal TorrentManagerFile(string path, string fullPath)
+    internal TorrentManagerFile(string fullPath)
     {
-        Path = path;
         FullPath = fullPath;
     }
 
-    public string Path { get; }
     public string FullPath { get; }
 }
 
@@ -95,7 +93,7 @@ public class TorrentManager
     internal TorrentManager(Torrent torrent, string saveDirectory)
     {
         Torrent = torrent;
-        Files = new[] { new TorrentManagerFile(torrent.Files[0].Path, System.IO.Path.Combine(saveDirectory, torrent.Files[0].Path)) };
+        Files = new[] { new TorrentManagerFile(Path.Combine(saveDirectory, torrent.Files[0].Path)) };
     }
 
     public Torrent Torrent { get; }

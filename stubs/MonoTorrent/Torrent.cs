@@ -16,14 +16,12 @@ public enum TorrentState
 
 public class TorrentFile
 {
-    internal TorrentFile(string path, long length)
+    internal TorrentFile(string path)
     {
         Path = path;
-        Length = length;
     }
 
     public string Path { get; }
-    public long Length { get; }
 }
 
 public class Torrent
@@ -34,12 +32,12 @@ public class Torrent
         Size = size;
         PieceLength = pieceLength;
         PieceHashes = pieces;
-        Files = new[] { new TorrentFile(name, size) };
+        Files = new[] { new TorrentFile(name) };
     }
 
     public string Name { get; }
     public long Size { get; }
-    public int PieceLength { get; }
+    internal int PieceLength { get; }
     public IList<TorrentFile> Files { get; }
     internal byte[] PieceHashes { get; }
     internal int PieceCount => PieceHashes.Length / 20;

@@ -19,7 +19,6 @@ public enum ControlAppearance
 
 public enum WindowBackdropType
 {
-    None,
     Mica
 }
 
