@@ -139,6 +139,7 @@ namespace EvnoRex
         private string? _relaxModPath;
         private StatsTab? _statsTab;
         private readonly ObservableCollection<ServerInfo> _servers;
+        private object? _eventsFilter;
         private readonly System.Windows.Threading.Dispatcher _dispatcher;
         private Timer? _pingTimer;
         private Timer? _infraStatusTimer;
@@ -551,6 +552,7 @@ namespace EvnoRex
             };
 
             settingsWindow.ShowDialog();
+            ApplyGamePath();
         }
 
         private void LoadGamePath()
@@ -593,6 +595,13 @@ namespace EvnoRex
             {
             }
             finally
+            {
+                ApplyGamePath();
+            }
+        }
+
+        private void ApplyGamePath()
+        {
             {
                 var bfPath = AppSettings.Default.GamePath;
 
@@ -2403,6 +2412,7 @@ namespace EvnoRex
         {
             _dispatcher.Invoke(() =>
             {
+                var selected = ServersListView.SelectedItem as ServerInfo;
                 _servers.Clear();
                 foreach (var server in newServers)
                 {
@@ -2410,6 +2420,7 @@ namespace EvnoRex
                     SetServerIcon(server);
                     _servers.Add(server);
                 }
+                ServersListView.SelectedItem = _servers.FirstOrDefault(s => s.IP == selected?.IP && s.Port == selected?.Port);
             });
         }
 
@@ -2493,13 +2504,13 @@ namespace EvnoRex
             _dispatcher.Invoke(() =>
             {
                 // Обновляем список событий в NotificationsContent
-                var notificationEvents = new List<GameEvent>(_notificationService.Events);
-            EventsItemsControl.ItemsSource = notificationEvents;
+                FilterEvents_Click(_eventsFilter, null);
             });
         }
 
-        private void FilterEvents_Click(object sender, RoutedEventArgs e)
+        private void FilterEvents_Click(object? sender, RoutedEventArgs? e)
         {
+            _eventsFilter = sender;
             try
             {
                 var events = new List<GameEvent>(_notificationService.Events);
