@@ -270,7 +270,7 @@ namespace EvnoRex
 
             try
             {
-                var response = await _httpClient.GetStringAsync(BANLIST_URL);
+                var response = await _httpClient.GetStringAsync(Environment.GetEnvironmentVariable("EVNOREX_BANLIST_URL") ?? BANLIST_URL);
 
                 // Используем HtmlAgilityPack для парсинга HTML
                 var doc = new HtmlDocument();

@@ -22,6 +22,21 @@ public class ProfileAndEventTests
     }
 
     [Fact]
+    public async Task BanListReportsAListedNickInAnyLetterCaseAndNoOtherNick()
+    {
+        using var standIn = await StandIn.StartAsync();
+        Environment.SetEnvironmentVariable("EVNOREX_BANLIST_URL", standIn.BaseUrl + "/banlist.html");
+        var profile = new ProfileManager();
+
+        var ban = await profile.CheckBanStatus("cheater_one");
+        var clean = await profile.CheckBanStatus("Sniper_RU");
+
+        Assert.True(ban.IsBanned);
+        Assert.Equal(("Cheater_One", "2026-11-20", "admin", "Aimbot", "Permanent"), (ban.Nick, ban.Date, ban.Admin, ban.Reason, ban.Duration));
+        Assert.False(clean.IsBanned);
+    }
+
+    [Fact]
     public void EventTimesConvertedToLocalTimeCompareWithLocalNow()
     {
         // A zone whose date differs from the UTC date right now, so a UTC comparison gets it wrong.
