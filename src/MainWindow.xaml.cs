@@ -602,27 +602,25 @@ namespace EvnoRex
 
         private void ApplyGamePath()
         {
+            var bfPath = AppSettings.Default.GamePath;
+
+            if (!string.IsNullOrEmpty(bfPath))
             {
-                var bfPath = AppSettings.Default.GamePath;
-
-                if (!string.IsNullOrEmpty(bfPath))
-                {
-                    _modPath = System.IO.Path.Combine(bfPath, "mods", "bf2rw");
-                    _relaxModPath = System.IO.Path.Combine(bfPath, "mods", "bf2");
-                    LauncherLogger.LogInfo($"Путь к модам Real War: {_modPath}");
-                    LauncherLogger.LogInfo($"Путь к моду RELAX: {_relaxModPath}");
-                }
-                else
-                {
-                    LauncherLogger.LogWarning("Путь к игре не найден, моды не будут работать");
-                }
-
-                if (GamePathTextBox != null)
-                {
-                    GamePathTextBox.Text = bfPath ?? string.Empty;
-                }
-                UpdateGameFilesStatus();
+                _modPath = System.IO.Path.Combine(bfPath, "mods", "bf2rw");
+                _relaxModPath = System.IO.Path.Combine(bfPath, "mods", "bf2");
+                LauncherLogger.LogInfo($"Путь к модам Real War: {_modPath}");
+                LauncherLogger.LogInfo($"Путь к моду RELAX: {_relaxModPath}");
             }
+            else
+            {
+                LauncherLogger.LogWarning("Путь к игре не найден, моды не будут работать");
+            }
+
+            if (GamePathTextBox != null)
+            {
+                GamePathTextBox.Text = bfPath ?? string.Empty;
+            }
+            UpdateGameFilesStatus();
         }
 
         private bool ValidateGamePath()
