@@ -430,8 +430,8 @@ namespace EvnoRex
 					{
 						// This service returns JSON, so the address is read from its "ip"
 						// property.
-						ip = await httpClient.GetStringAsync("https://api.myip.com");
-						using (JsonDocument apiIpJsonDocument = JsonDocument.Parse(ip))
+						string myIpResponse = await httpClient.GetStringAsync("https://api.myip.com");
+						using (JsonDocument apiIpJsonDocument = JsonDocument.Parse(myIpResponse))
 						{
 							var root = apiIpJsonDocument.RootElement;
 							// A missing "ip" property throws and is caught below, which leaves ip
@@ -758,7 +758,8 @@ namespace EvnoRex
 						bool isAlphaToolsZip = fileName.Equals(alphaToolsZip, StringComparison.OrdinalIgnoreCase) ||
 											 fileName.Replace("_[unknowncheats.me]_", "").Equals(alphaToolsZip, StringComparison.OrdinalIgnoreCase);
 
-						if (isCheat || isAlphaToolsZip)
+						// Overlapping scan roots reach the same folder more than once; each file is listed once.
+						if ((isCheat || isAlphaToolsZip) && !detectedCheats.Any(c => c.FileName == fileName && string.Equals(c.Location, directory, StringComparison.OrdinalIgnoreCase)))
 						{
 							// Only matched files are opened for size and times, which keeps
 							// unmatched files cheap.
@@ -823,9 +824,9 @@ namespace EvnoRex
 						{
 							// Each extension is searched with no depth limit. A folder reachable
 							// from two listed paths, such as WorkShop8 and its Profiles subfolder,
-							// is listed twice.
+							// is searched twice, but each file is listed once.
 							var files = Directory.EnumerateFiles(bloodyPath, extension, SearchOption.AllDirectories);
-							foreach (var file in files)
+							foreach (var file in files.Where(f => !detectedMacros.Any(m => string.Equals(m.FilePath, f, StringComparison.OrdinalIgnoreCase))))
 							{
 								try
 								{

@@ -163,6 +163,7 @@ namespace EvnoRex
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Error
                             );
+                            Shutdown(1);
                         });
                     }
                 };

@@ -130,9 +130,8 @@ namespace EvnoRex
                 }
 
                 var info = await GetDonationInfoAsync();
-                // Default info has an empty DonationUrl, so without a panel this returns that
-                // empty string, not the fallback.
-                return info?.DonationUrl ?? "https://example.com/donate";
+                // Default info has an empty DonationUrl, so without a panel the fallback is used.
+                return string.IsNullOrEmpty(info?.DonationUrl) ? "https://example.com/donate" : info.DonationUrl;
             }
             catch (Exception)
             {

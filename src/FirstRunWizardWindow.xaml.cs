@@ -299,6 +299,11 @@ namespace EvnoRex
                     : (IsEnglish ? "Basic file check passed. BF2.exe was found; mods can be created later if needed." : "Базовая проверка пройдена. BF2.exe найден; папку mods можно создать позже при необходимости.");
                 SetVerifyStatus(message, false, true);
             }
+            else
+            {
+                // A valid path without success text replaces the prompt to select a folder.
+                SetVerifyStatus(string.Empty, false);
+            }
 
             return true;
         }
@@ -344,7 +349,7 @@ namespace EvnoRex
             var settings = AppSettings.Default;
             settings.Language = SelectedLanguage;
             // An invalid or empty path leaves the saved GamePath unchanged instead of clearing it.
-            if (_isGamePathValid)
+            if (_isGamePathValid && !string.IsNullOrWhiteSpace(GamePathTextBox.Text))
             {
                 settings.GamePath = GamePathTextBox.Text.Trim();
             }

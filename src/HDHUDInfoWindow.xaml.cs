@@ -24,6 +24,7 @@ namespace EvnoRex
             // Настройка MediaElement
             HDHUDVideo.MediaEnded += (s, e) => 
             {
+                HDHUDVideo.Position = TimeSpan.Zero;
                 PlayVideoButton.Content = "▶️ Воспроизвести";
             };
             
@@ -88,7 +89,7 @@ namespace EvnoRex
                     HDHUDVideo.Play();
                     HDHUDVideo.Pause();
                     HDHUDVideo.Position = TimeSpan.Zero;
-                    HDHUDVideo.Play();
+                    HDHUDVideo.Pause();
                     
                     // Принудительно устанавливаем размер
                     HDHUDVideo.Width = 800;
@@ -188,7 +189,6 @@ namespace EvnoRex
                     HDHUDVideo.UpdateLayout();
                     HDHUDVideo.InvalidateVisual();
                     
-                    HDHUDVideo.Position = TimeSpan.Zero;
                     HDHUDVideo.Play();
                     PlayVideoButton.Content = "⏸️ Пауза";
                     
@@ -196,7 +196,6 @@ namespace EvnoRex
                     Dispatcher.BeginInvoke((Action)(() => {
                         HDHUDVideo.UpdateLayout();
                         HDHUDVideo.InvalidateVisual();
-                        HDHUDVideo.Position = TimeSpan.Zero;
                         HDHUDVideo.Play();
                         HDHUDVideo.Pause();
                         HDHUDVideo.Play();
@@ -299,7 +298,7 @@ namespace EvnoRex
                 HDHUDVideo.Pause();
                 
                 HDHUDVideo.Position = TimeSpan.Zero;
-                HDHUDVideo.Play();
+                HDHUDVideo.Pause();
                 
                 // Обновляем layout
                 HDHUDVideo.UpdateLayout();

@@ -2058,7 +2058,7 @@ namespace EvnoRex
                 ModsDownloadProgressBar.Visibility = Visibility.Visible;
                 ModsDownloadProgressBar.IsIndeterminate = true;
 
-                var modDownloadService = new ModDownloadService(_modPath!);
+                using var modDownloadService = new ModDownloadService(_modPath!);
                 var progress = new Progress<(string stage, int percentage)>(update =>
                 {
                     ModsStatusTextBlock.Text = update.stage;
@@ -2072,10 +2072,8 @@ namespace EvnoRex
                 var result = await modDownloadService.CheckAndDownloadModAsync(progress);
                 ShowModUpdateResult(result);
                 ModsStatusTextBlock.Text = result.Message;
-                ModsStatusTextBlock.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#4CAF50"));
+                ModsStatusTextBlock.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(result.Success ? "#4CAF50" : "#F44336"));
                 ModsStatusTextBlock.FontWeight = FontWeights.Bold;
-
-                modDownloadService.Dispose();
             }
             catch (HttpRequestException ex)
             {
@@ -2369,7 +2367,7 @@ namespace EvnoRex
                 ModsDownloadProgressBar.Visibility = Visibility.Visible;
                 ModsDownloadProgressBar.IsIndeterminate = true;
 
-                var relaxModDownloadService = new RelaxModDownloadService(_relaxModPath!);
+                using var relaxModDownloadService = new RelaxModDownloadService(_relaxModPath!);
                 var progress = new Progress<(string stage, int percentage)>(update =>
                 {
                     ModsStatusTextBlock.Text = update.stage;
@@ -2390,8 +2388,6 @@ namespace EvnoRex
                     ModsStatusTextBlock.Text = $"Ошибка: {result.ErrorMessage}";
                     ModsStatusTextBlock.Foreground = System.Windows.Media.Brushes.Red;
                 }
-
-                relaxModDownloadService.Dispose();
             }
             catch (Exception ex)
             {

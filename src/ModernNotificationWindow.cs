@@ -52,7 +52,7 @@ namespace EvnoRex
             ResizeMode = ResizeMode.NoResize;
             
             // Position in bottom-right corner
-            var screen = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
+            var screen = SystemParameters.WorkArea;
             // Sits 20 px from the right and 60 px above the bottom of the primary screen's working
             // area. Left is then driven by the slide-in animation.
             Left = screen.Right - Width - 20;
@@ -383,6 +383,7 @@ namespace EvnoRex
         /// </summary>
         private void CloseNotification()
         {
+            _autoCloseTimer?.Stop();
             var slideOut = new DoubleAnimation
             {
                 From = Left,

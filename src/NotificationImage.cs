@@ -43,7 +43,7 @@ public class NotificationImage : Image
         {
             var baseUrl = new Uri(RemoteConfigService.Current.Config.WebPanelUrl.TrimEnd('/') + "/", UriKind.Absolute);
             if (baseUrl.Scheme is not ("http" or "https")) return;
-            using var response = await http.GetAsync(new Uri(baseUrl, Url), HttpCompletionOption.ResponseHeadersRead, request.Token);
+            using var response = await http.GetAsync(new Uri(baseUrl, Url.TrimStart('/')), HttpCompletionOption.ResponseHeadersRead, request.Token);
             response.EnsureSuccessStatusCode();
             // The declared length is checked first, but the counting loop below still enforces 5
             // MiB when the header is missing or understated.

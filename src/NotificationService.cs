@@ -189,10 +189,7 @@ namespace EvnoRex
                     // Track notification delivery
                     try
                     {
-                        // The leading slash makes this path resolve from the host root, dropping
-                        // any path segment in WebPanelUrl, unlike the relative "api/..." paths
-                        // used elsewhere.
-                        var response = await _httpClient.PostAsync($"/api/notifications/deliver", content);
+                        var response = await _httpClient.PostAsync($"api/notifications/deliver", content);
                         var result = response.IsSuccessStatusCode;
                     }
                     catch (Exception)

@@ -26,7 +26,7 @@ sealed class PeerDownloadService
   /// </summary>
   readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 2097152 };
   readonly string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvnoRex", "p2p");
-  readonly Dictionary<string, TorrentManager> managers = new(StringComparer.OrdinalIgnoreCase);
+  readonly OrderedDictionary<string, TorrentManager> managers = new(StringComparer.OrdinalIgnoreCase);
   volatile bool enabled;
   volatile string state = "disabled";
   object snapshot = new { enabled = false, state = "disabled" };

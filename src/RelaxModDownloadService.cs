@@ -10,7 +10,7 @@ using System.IO.Compression;
 
 namespace EvnoRex
 {
-    public class RelaxModDownloadService
+    public class RelaxModDownloadService : IDisposable
     {
         private readonly HttpClient _httpClient;
         private readonly string _modPath;
@@ -131,7 +131,7 @@ namespace EvnoRex
                             needsDownload = true;
                         }
                         // Проверяем hash если нужно
-                        else if (file.CheckHash)
+                        else if (file.CheckHash && !string.IsNullOrEmpty(file.Hash))
                         {
                             var fileHash = await CalculateFileHash(localPath);
                             if (fileHash != file.Hash)
@@ -261,7 +261,7 @@ namespace EvnoRex
                         cleanPath = cleanPath.Substring(levelsIndex);
                     }
                     
-                    var localPath = Path.Combine(_modPath, cleanPath, file.Name);
+                    var localPath = KeepInModPath(Path.Combine(_modPath, cleanPath, file.Name));
                     
                     progress?.Report(($"Загрузка {file.Name} в {Path.GetDirectoryName(localPath)}...", progressPercent));
 
@@ -402,6 +402,7 @@ namespace EvnoRex
                 {
                     relativePath = relativePath.Substring(levelsIndex);
                 }
+                KeepInModPath(Path.Combine(_modPath, relativePath));
                 
                 // Формируем полный URL для архива
                 var archiveUrl = $"{baseUrl.TrimEnd('/')}/{file.Path.Replace("\\", "/")}/{file.Name}.zip";
@@ -430,6 +431,7 @@ namespace EvnoRex
                         {
                             break;
                         }
+                        response.Dispose();
                     }
                     catch
                     {
@@ -445,9 +447,10 @@ namespace EvnoRex
 
                 // Скачиваем архив
                 var archiveBytes = await response.Content.ReadAsByteArrayAsync();
+                response.Dispose();
                 
                 // Создаем временную папку для архива
-                var tempArchivePath = Path.Combine(Path.GetTempPath(), $"relax_{file.Name}.zip");
+                var tempArchivePath = Path.Combine(Path.GetTempPath(), $"relax_{Path.GetFileName(file.Name)}.zip");
                 await File.WriteAllBytesAsync(tempArchivePath, archiveBytes);
                 
                 // Определяем путь для распаковки на том же уровне что и архив
@@ -457,10 +460,15 @@ namespace EvnoRex
                 progress?.Report(($"Распаковка {file.Name}.zip в {extractPath}...", baseProgress + 1));
                 
                 // Распаковываем архив в ту же папку
-                await ExtractZipWithStructure(tempArchivePath, extractPath, file.Name + ".zip");
-                
-                // Удаляем временный архив
-                File.Delete(tempArchivePath);
+                try
+                {
+                    await ExtractZipWithStructure(tempArchivePath, extractPath, file.Name + ".zip");
+                }
+                finally
+                {
+                    // Удаляем временный архив
+                    File.Delete(tempArchivePath);
+                }
                 
                 progress?.Report(($"✅ {file.Name} успешно загружен и распакован", baseProgress + 2));
                 return true;
@@ -527,7 +535,7 @@ namespace EvnoRex
                         {
                             progress?.Report(($"Попытка загрузки {zipFileName} с {zipFilePath}...", baseProgress));
 
-                            var response = await _httpClient.GetAsync(zipFilePath);
+                            using var response = await _httpClient.GetAsync(zipFilePath);
                             if (response.IsSuccessStatusCode)
                             {
                                 // Скачиваем архив
@@ -596,7 +604,7 @@ namespace EvnoRex
                         cleanPath = cleanPath.Substring(levelsIndex);
                     }
                     
-                    var localPath = Path.Combine(_modPath, cleanPath, file.Name);
+                    var localPath = KeepInModPath(Path.Combine(_modPath, cleanPath, file.Name));
                     
                     progress?.Report(($"Загрузка {file.Name} в {Path.GetDirectoryName(localPath)}...", progressPercent));
 
@@ -739,6 +747,18 @@ namespace EvnoRex
             {
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Пути из манифеста не должны выходить за пределы папки мода.
+        /// </summary>
+        private string KeepInModPath(string path)
+        {
+            var basePath = Path.GetFullPath(_modPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var fullPath = Path.GetFullPath(path);
+            if (!(fullPath + Path.DirectorySeparatorChar).StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
+                throw new IOException($"Путь {path} выходит за пределы папки мода");
+            return fullPath;
         }
 
         private async Task<string> CalculateFileHash(string filePath)

@@ -101,7 +101,7 @@ namespace EvnoRex
                     request.Headers.Add("User-Agent", "EvnoRex/1.0");
                     request.Headers.Add("Accept", "application/json");
                     
-                    var response = await _httpClient.SendAsync(request);
+                    using var response = await _httpClient.SendAsync(request);
                     
                     if (response.IsSuccessStatusCode)
                     {

@@ -153,11 +153,20 @@ namespace EvnoRex
 
             // The button stays disabled for the whole patch run, preventing a second concurrent
             // patch on the same folder.
-            await patchManager.CheckAndInstallPatch(_settings.GamePath, progress);
-
-            // Закрываем окно прогресса и разблокируем кнопки
-            progressWindow.Close();
-            PatchBF2Button.IsEnabled = true;
+            try
+            {
+                await patchManager.CheckAndInstallPatch(_settings.GamePath, progress);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Ошибка при установке патча: {ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                // Закрываем окно прогресса и разблокируем кнопки
+                progressWindow.Close();
+                PatchBF2Button.IsEnabled = true;
+            }
         }
 
         /// <summary>

@@ -99,6 +99,9 @@ namespace EvnoRex
             
             // Get player ID first
             _playerId = await GetPlayerIdAsync();
+            // Stop may have been called during the lookup; its token is then already cancelled.
+            if (cancellationToken.IsCancellationRequested)
+                return;
             
             _logger.LogInformation($"Starting stats service for player: {_playerName} (PID: {_playerId})");
             
@@ -162,10 +165,10 @@ namespace EvnoRex
                 string rankUrl = $"{statsApiUrl}players/{_playerId}:{_playerName}/rank?forceOk=1";
                 _logger.LogDebug($"Fetching stats from: {statsUrl}");
                 
-                var response = await _httpClient.GetAsync(statsUrl);
+                using var response = await _httpClient.GetAsync(statsUrl);
                 // Both requests are sent one after another; if either fails, the whole update is
                 // skipped.
-                var rankResponse = await _httpClient.GetAsync(rankUrl);
+                using var rankResponse = await _httpClient.GetAsync(rankUrl);
                 
                 if (!response.IsSuccessStatusCode || !rankResponse.IsSuccessStatusCode)
                 {

@@ -51,8 +51,8 @@ namespace EvnoRex
             var serviceLoggerFactory = LoggerFactory.Create(builder => builder.AddConsole());
             var statsServiceLogger = serviceLoggerFactory.CreateLogger<StatsService>();
             _statsService = new StatsService(playerName, statsServiceLogger);
-            // Each service created in this class gets the same handler subscription; no path
-            // unsubscribes it.
+            // Each service created in this class gets the same handler subscription; only
+            // SetPlayerName unsubscribes it, from the service it replaces.
             _statsService.StatsUpdated += OnStatsUpdated;
             
             // Set initial player name
@@ -127,8 +127,7 @@ namespace EvnoRex
                 return;
             }
             
-            // Only the label changes when a service already exists; that service keeps the name it
-            // was created with.
+            // A service keeps the name it was created with, so an existing one is replaced below.
             PlayerNameText.Text = playerName;
             
             // If _statsService is null, create it now
@@ -142,6 +141,13 @@ namespace EvnoRex
             }
             else
             {
+                bool wasRunning = _isInitialized;
+                Stop();
+                _statsService.StatsUpdated -= OnStatsUpdated;
+                _statsService = new StatsService(playerName, LoggerFactory.Create(builder => builder.AddConsole()).CreateLogger<StatsService>());
+                _statsService.StatsUpdated += OnStatsUpdated;
+                if (wasRunning)
+                    Start();
                 _logger.LogInformation($"Player name updated to: {playerName}");
             }
         }

@@ -55,6 +55,53 @@ public class PanelTests
     }
 
     [Fact]
+    public async Task StoppingDuringThePlayerLookupEndsStartWithoutAnError()
+    {
+        using var standIn = await StandIn.StartAsync();
+        var previous = SynchronizationContext.Current;
+        var context = new RecordingContext();
+        SynchronizationContext.SetSynchronizationContext(context);
+        try
+        {
+            var service = new StatsService("Sniper_RU", NullLogger<StatsService>.Instance);
+            service.Start();
+            service.Stop();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+
+        await context.Completed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Empty(context.Errors);
+    }
+
+    /// <summary>Runs what an async void method posts at once and keeps what it throws, as a UI thread would see it.</summary>
+    private sealed class RecordingContext : SynchronizationContext
+    {
+        public List<Exception> Errors { get; } = new();
+        public TaskCompletionSource Completed { get; } = new();
+
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            try { d(state); }
+            catch (Exception e) { Errors.Add(e); }
+        }
+
+        public override void OperationCompleted() => Completed.TrySetResult();
+    }
+
+    [Fact]
+    public async Task WithoutAPanelTheDonateButtonGetsTheBuiltInPage()
+    {
+        using var standIn = await StandIn.StartAsync(edit: c => c["webPanelUrl"] = "");
+
+        string url = await new DonationService().GetDonationUrlAsync();
+
+        Assert.True(Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps, url);
+    }
+
+    [Fact]
     public async Task DonationInfoIsReadFromThePanelAndItsStatsPostedBack()
     {
         using var standIn = await StandIn.StartAsync();
