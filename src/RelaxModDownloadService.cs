@@ -321,11 +321,11 @@ namespace EvnoRex
                             totalDownloaded += bytesRead;
 
                             // Обновляем прогресс
-                            var overallProgress2 = (double)totalDownloaded / totalSize;
+                            var overallProgress = (double)totalDownloaded / totalSize;
                             var fileProgress = (double)fileDownloaded / file.Size;
                             double adjustedProgress = 20 + ((currentFile - 1) * 70 / files.Count) + (fileProgress * 70 / files.Count);
                             
-                            progress?.Report(($"Загрузка {file.Name}: {fileProgress * 100:F1}% (Всего: {overallProgress2 * 100:F1}%)", 
+                            progress?.Report(($"Загрузка {file.Name}: {fileProgress * 100:F1}% (Всего: {overallProgress * 100:F1}%)", 
                                             (int)adjustedProgress));
                         }
                     }
@@ -664,13 +664,13 @@ namespace EvnoRex
                             totalDownloaded += bytesRead;
 
                             // Обновляем прогресс
-                            var overallProgress3 = (double)totalDownloaded / totalSize;
-                            var fileProgress2 = (double)fileDownloaded / file.Size;
-                            double adjustedProgress2 = baseProgress + ((currentFile - 1) * 10 / files.Count) + 
-                                                      (fileProgress2 * 10 / files.Count);
+                            var overallProgress = (double)totalDownloaded / totalSize;
+                            var fileProgress = (double)fileDownloaded / file.Size;
+                            double adjustedProgress = baseProgress + ((currentFile - 1) * 10 / files.Count) + 
+                                                     (fileProgress * 10 / files.Count);
                             
-                            progress?.Report(($"Загрузка {file.Name}: {fileProgress2 * 100:F1}% (Всего: {overallProgress3 * 100:F1}%)", 
-                                            (int)adjustedProgress2));
+                            progress?.Report(($"Загрузка {file.Name}: {fileProgress * 100:F1}% (Всего: {overallProgress * 100:F1}%)", 
+                                            (int)adjustedProgress));
                         }
                     }
 
