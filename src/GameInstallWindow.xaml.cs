@@ -642,8 +642,7 @@ namespace EvnoRex
             var hashBytes = await Task.Run(() => md5.ComputeHash(stream));
             // This gives 32 lowercase hex characters. The comparison ignores case anyway, so an
             // uppercase manifest hash still matches.
-            var hash = BitConverter.ToString(hashBytes).Replace("-", "").ToLowerInvariant();
-            return hash;
+            return BitConverter.ToString(hashBytes).Replace("-", "").ToLowerInvariant();
         }
 
         /// <summary>

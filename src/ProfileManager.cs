@@ -314,7 +314,7 @@ namespace EvnoRex
                         // banned nick.
                         if (string.Equals(banNickname, nickname, StringComparison.OrdinalIgnoreCase))
                         {
-                            var banInfo = new BanInfo
+                            return new BanInfo
                             {
                                 Nick = banNickname,
                                 Date = System.Web.HttpUtility.HtmlDecode(cells[1].InnerText.Trim()),
@@ -322,10 +322,7 @@ namespace EvnoRex
                                 Reason = System.Web.HttpUtility.HtmlDecode(cells[3].InnerText.Trim()),
                                 Duration = System.Web.HttpUtility.HtmlDecode(cells[4].InnerText.Trim()),
                                 IsBanned = true
-
                             };
-
-                            return banInfo;
                         }
                     }
                 }
